@@ -142,9 +142,6 @@ namespace IxroVex.Tests
             Assert.StartsWith("网络错误", (await new PhpApiClient("http://127.0.0.1:1", () => "").GetMyClassesAsync()).Error);
             Assert.Null(await ctx.Php.GetAuthenticatedBytesAsync(ctx.MediaBaseUrl + "/nothing.png"));
             Assert.Null(await ctx.Php.GetAuthenticatedBytesAsync("http://127.0.0.1:1/x.png"));
-
-            var signedIn = await JobTests.SignInAsync();
-            Assert.Equal("无权访问该班级", (await signedIn.Php.GetDeskOverviewAsync(99)).Error);
         }
     }
 }

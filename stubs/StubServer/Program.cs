@@ -157,7 +157,7 @@ api.MapGet("/desk/currencies", (HttpRequest req) => Authed(req, t => Ok(new
 
 api.MapGet("/desk/recite/today", (HttpRequest req, int classid) => InClass(req, classid, (t, c, ct) => Ok(new
 {
-    list = db.ReciteLogs.Where(l => db.StudentsOf(c.Id).Any(s => s.Id == l.StudentId) && Db.IsToday(l.CreateTime * 1000))
+    list = db.ReciteLogs.Where(l => db.Student(l.StudentId)?.ClassId == c.Id && Db.IsToday(l.CreateTime * 1000))
         .OrderByDescending(l => l.CreateTime)
         .Select(l => new
         {

@@ -209,10 +209,13 @@ namespace IxroVex.Views
                 var (currencies, cErr) = await _ctx.Php.GetDeskCurrencyTypesAsync().ConfigureAwait(true);
                 if (cErr == null && currencies != null && currencies.Count > 0)
                 {
+                    var prevCur = CmbRankCurrency.SelectedItem as DeskCurrencyType;
                     CmbRankCurrency.ItemsSource = currencies;
-                    // An existing selection is kept when the combo box is refilled. Index 0 is
-                    // picked only when nothing is selected.
-                    if (CmbRankCurrency.SelectedIndex < 0) CmbRankCurrency.SelectedIndex = 0;
+                    // The previous currency is reselected by Id in the new list, and the first
+                    // currency is used if it is not there.
+                    var curHit = prevCur == null ? null : currencies.FirstOrDefault(c => c.Id == prevCur.Id);
+                    if (curHit != null) CmbRankCurrency.SelectedItem = curHit;
+                    else CmbRankCurrency.SelectedIndex = 0;
                 }
 
                 // The center view is redrawn before the side panels are awaited, so the cards show
@@ -324,7 +327,7 @@ namespace IxroVex.Views
                 {
                     RankText = (i + 1).ToString(),
                     Title = r.Name ?? "",
-                    Sub = "+" + r.TodayDelta + "   " + (string.IsNullOrWhiteSpace(r.LevelName) ? "" : r.LevelName)
+                    Sub = (r.TodayDelta > 0 ? "+" : "") + r.TodayDelta + "   " + (string.IsNullOrWhiteSpace(r.LevelName) ? "" : r.LevelName)
                 })
                 .ToList();
         }
@@ -928,13 +931,12 @@ namespace IxroVex.Views
                 var bmp = new BitmapImage();
                 bmp.BeginInit();
                 bmp.UriSource = new Uri(u, UriKind.Absolute);
-                // OnLoad with Freeze lets the download finish without holding the stream. Load
-                // failures inside the try produce a null photo and leave the avatar background
-                // showing.
+                // The bitmap is not frozen: an http bitmap still downloading cannot be, and it is
+                // used on the UI thread only. Load failures inside the try produce a null photo and
+                // leave the avatar background showing.
                 bmp.CacheOption = BitmapCacheOption.OnLoad;
                 bmp.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
                 bmp.EndInit();
-                bmp.Freeze();
                 return bmp;
             }
             catch { return null; }

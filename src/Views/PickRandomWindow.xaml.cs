@@ -91,10 +91,9 @@ namespace IxroVex.Views
                 bmp.UriSource = new Uri(u, UriKind.Absolute);
                 bmp.CacheOption = BitmapCacheOption.OnLoad;
                 bmp.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
+                // Not frozen: an http bitmap still downloading cannot be, and it is used on the UI
+                // thread only.
                 bmp.EndInit();
-                // Freezing makes the bitmap immutable, so the binding can use it while the
-                // download completes.
-                bmp.Freeze();
                 return bmp;
             }
             catch

@@ -64,7 +64,7 @@ namespace IxroVex.Api
             if (!m.Success)
             {
                 // 回退：可能后端结构不同
-                var msg = JsonGetString(raw, "msg") ?? "获取学生汇总失败";
+                var msg = JsonGetString(raw, "message") ?? JsonGetString(raw, "msg") ?? "获取学生汇总失败";
                 return (null, msg);
             }
 

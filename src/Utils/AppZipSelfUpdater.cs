@@ -85,6 +85,7 @@ namespace IxroVex.Utils
                     {
                         if (!resp.IsSuccessStatusCode)
                         {
+                            try { Directory.Delete(work, true); } catch { }
                             return (false, "下载失败：" + (int)resp.StatusCode + " " + resp.ReasonPhrase);
                         }
 
@@ -159,9 +160,9 @@ namespace IxroVex.Utils
                 sb.AppendLine("del \"%~f0\"");
                 sb.AppendLine("endlocal");
 
-                // The UTF-8 encoding writes a BOM (passing true requests it), and the BOM bytes
-                // come before "@echo off".
-                File.WriteAllText(batchPath, sb.ToString(), new UTF8Encoding(true));
+                // UTF-8 without a BOM: cmd would read BOM bytes as part of "@echo off" and fail
+                // that first line.
+                File.WriteAllText(batchPath, sb.ToString(), new UTF8Encoding(false));
 
                 var psi = new ProcessStartInfo
                 {

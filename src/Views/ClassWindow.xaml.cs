@@ -319,9 +319,9 @@ namespace IxroVex.Views
             // ranking keeps its previous contents.
             if (sel == null) return;
             var (today, err) = await _ctx.Php.GetDeskRankingTodayAsync(_classItem.ClassId, sel.Id).ConfigureAwait(true);
-            // On error the old list stays as it is, so after a class switch it can still show the
-            // previous class's rows.
-            if (err != null) return;
+            // On error the list is emptied, like the other side panels, so no previous class's rows
+            // stay shown.
+            if (err != null) today = null;
             ItemsRankToday.ItemsSource = (today ?? new List<DeskRankingTodayRow>())
                 .Select((r, i) => new SideLineVm
                 {

@@ -112,6 +112,8 @@ namespace IxroVex.Views
         private List<ExtraAttendanceMatrixRow> _teacherMatrixCache = new List<ExtraAttendanceMatrixRow>();
         private readonly ObservableCollection<RollRowVm> _teacherRoll = new ObservableCollection<RollRowVm>();
         private readonly System.Windows.Threading.DispatcherTimer _autosaveDebounce;
+        /// <summary>Numbers each matrix load; only the newest one's reply is shown.</summary>
+        private int _matrixLoadSeq;
 
         public ExtendClassWindow(AppContext ctx)
         {
@@ -282,11 +284,14 @@ namespace IxroVex.Views
         private void LessonRadio_Changed(object sender, RoutedEventArgs e)
         {
             if (PanelTeacher.Visibility != Visibility.Visible || _teacherGroupId <= 0) return;
+            bool savePending = _autosaveDebounce.IsEnabled;
             _autosaveDebounce.Stop();
             // The order matters: the marks are saved into the lesson being left before
             // ApplyLessonToTeacherGrid reads the new lesson and updates _rollLesson. Reversing the
-            // two calls would write the old marks into the new lesson.
+            // two calls would write the old marks into the new lesson. A pending autosave is sent
+            // now, for the lesson being left, since its marks leave the roll.
             SyncRollToCacheForCurrentLesson();
+            if (savePending) _ = SaveTeacherAttendanceAsync(userInitiated: false);
             ApplyLessonToTeacherGrid();
         }
 
@@ -301,6 +306,7 @@ namespace IxroVex.Views
             if (_teacherGroupId <= 0) return;
             _autosaveDebounce.Stop();
             string date = DateYmd(DpTeacherDate.SelectedDate);
+            int seq = ++_matrixLoadSeq;
             SetTopStatus("加载签到…");
 
             // Passing null for the class filter loads the whole group. The homeroom view passes
@@ -308,6 +314,8 @@ namespace IxroVex.Views
             var r = await _ctx.Php.GetExtraclassAttendanceMatrixAsync(_teacherGroupId, date, null).ConfigureAwait(false);
             await Dispatcher.InvokeAsync(() =>
             {
+                // A newer load (another group or date) has started since; its reply is the one shown.
+                if (seq != _matrixLoadSeq) return;
                 SetTopStatus("");
                 if (r.Item2 != null)
                 {
@@ -417,7 +425,9 @@ namespace IxroVex.Views
             if (!userInitiated && PanelTeacher.Visibility != Visibility.Visible) return;
 
             string date = DateYmd(DpTeacherDate.SelectedDate);
-            int lesson = SelectedLesson();
+            // The lesson the roll shows, which differs from the checked radio button while a lesson
+            // switch sends the lesson being left.
+            int lesson = _rollLesson;
             // Only marked rows are sent (Status >= 0); an unmarked student is never written. The
             // list is built here on the calling thread before the first await.
             var items = _teacherRoll.Where(r => r.Status >= 0).Select(r => (r.StudentId, r.Status)).ToList();
@@ -489,11 +499,13 @@ namespace IxroVex.Views
             // the group.
             if (_homeroomGroupId <= 0 || _homeroomClassId <= 0) return;
             string date = DateYmd(DpHomeroomDate.SelectedDate);
+            int seq = ++_matrixLoadSeq;
             SetTopStatus("加载中…");
 
             var r = await _ctx.Php.GetExtraclassAttendanceMatrixAsync(_homeroomGroupId, date, _homeroomClassId).ConfigureAwait(false);
             await Dispatcher.InvokeAsync(() =>
             {
+                if (seq != _matrixLoadSeq) return;
                 SetTopStatus("");
                 if (r.Item2 != null)
                 {

@@ -10,6 +10,7 @@ namespace IxroVex.Views
     public partial class FloatingLogoWindow : Window
     {
         private Point _lastScreenPos;
+        private Point _pressScreenPos;
         private bool _hasMoved;
 
         public event EventHandler RestoreRequested;
@@ -63,7 +64,8 @@ namespace IxroVex.Views
         {
             _hasMoved = false;
             Point pos = e.GetPosition(RootBorder);
-            _lastScreenPos = RootBorder.PointToScreen(pos);
+            _lastScreenPos = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(RootBorder.PointToScreen(pos));
+            _pressScreenPos = _lastScreenPos;
             RootBorder.CaptureMouse();
         }
 
@@ -73,13 +75,14 @@ namespace IxroVex.Views
                 return;
 
             // Positions are compared in screen coordinates because the window itself moves;
-            // element-relative points would shift with every step of the drag.
-            Point current = RootBorder.PointToScreen(e.GetPosition(RootBorder));
+            // element-relative points would shift with every step of the drag. PointToScreen gives
+            // device pixels, so they are turned into the DIPs that Left and Top use.
+            Point current = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(RootBorder.PointToScreen(e.GetPosition(RootBorder)));
             double dx = current.X - _lastScreenPos.X;
             double dy = current.Y - _lastScreenPos.Y;
-            // A movement of 2 px or more on either axis marks the press as a drag, so a slightly
-            // shaky click still restores the main window.
-            if (Math.Abs(dx) >= 2 || Math.Abs(dy) >= 2)
+            // A movement of 2 px or more from the press point on either axis marks the press as a
+            // drag, so a slightly shaky click still restores the main window.
+            if (Math.Abs(current.X - _pressScreenPos.X) >= 2 || Math.Abs(current.Y - _pressScreenPos.Y) >= 2)
                 _hasMoved = true;
 
             Left += dx;

@@ -19,13 +19,14 @@ namespace IxroVex.Views
         private string _qrSid;
         private bool _completed;
         private bool _pollBusy;
+        private bool _closed;
 
         public QrLoginDialog(AppContext ctx)
         {
             InitializeComponent();
             _ctx = ctx ?? throw new ArgumentNullException(nameof(ctx));
             PreviewKeyDown += OnPreviewKeyDown;
-            Closed += (_, __) => Cleanup();
+            Closed += (_, __) => { _closed = true; Cleanup(); };
             Loaded += async (_, __) => await InitQrAsync();
         }
 
@@ -80,10 +81,15 @@ namespace IxroVex.Views
                     TxtHint.Text = "请用「教师端」APP 扫描上方二维码";
                 });
 
-                // Polls every 2 seconds on the dialog's dispatcher; ticks run on the UI thread.
-                _qrTimer = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher) { Interval = TimeSpan.FromSeconds(2) };
-                _qrTimer.Tick += QrTimer_Tick;
-                _qrTimer.Start();
+                // Polls every 2 seconds on the dialog's dispatcher; ticks run on the UI thread. A
+                // dialog closed while the session request was pending starts no polling.
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    if (_closed) { return; }
+                    _qrTimer = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher) { Interval = TimeSpan.FromSeconds(2) };
+                    _qrTimer.Tick += QrTimer_Tick;
+                    _qrTimer.Start();
+                });
             }
             catch (Exception ex)
             {
@@ -122,7 +128,8 @@ namespace IxroVex.Views
                 await Dispatcher.InvokeAsync(() =>
                 {
                     // Marked completed before DialogResult so Escape or Close cannot overwrite the
-                    // true result.
+                    // true result. A dialog closed while this poll was pending takes no login.
+                    if (_closed) { return; }
                     _completed = true;
                     Cleanup();
                     _ctx.SetLogin(user, token);

@@ -281,7 +281,6 @@ namespace IxroVex.Api
                 foreach (var item in items)
                 {
                     if (!(item is Dictionary<string, object> row)) continue;
-                    long tsMs = ToLongLoose(row, "createTime");
                     list.Add(new CoinTransactionRow
                     {
                         CurrencyName = DictStr(row, "currencyName"),
@@ -289,7 +288,7 @@ namespace IxroVex.Api
                         BalanceAfter = ToLongLoose(row, "balanceAfter"),
                         Reason = DictStr(row, "reason"),
                         Type = (int)ToLongLoose(row, "type"),
-                        CreateTimeRaw = tsMs
+                        CreateTimeRaw = ToLongLoose(row, "createTime")
                     });
                 }
             }

@@ -121,8 +121,7 @@ namespace IxroVex.Views
                         // Covers load one at a time, and ConfigureAwait(true) brings each result
                         // back to the UI thread before vm.Cover is set. A cover that fails is left
                         // null and the loop goes on.
-                        var bmp = await LoadCoverBitmapAsync(_ctx, vm.Model.Image).ConfigureAwait(true);
-                        vm.Cover = bmp;
+                        vm.Cover = await LoadCoverBitmapAsync(_ctx, vm.Model.Image).ConfigureAwait(true);
                     }
                 }
 

@@ -42,8 +42,7 @@ namespace IxroVex.Views
             {
                 // The cover is loaded before the student list; a failed cover leaves the image
                 // empty and loading continues.
-                var bookCover = await LoadCoverBitmapAsync(_ctx, _book.Image).ConfigureAwait(true);
-                ImgBookCover.Source = bookCover;
+                ImgBookCover.Source = await LoadCoverBitmapAsync(_ctx, _book.Image).ConfigureAwait(true);
 
                 var (rawList, err) = await _ctx.Php.GetClassReciteBookProgressAsync(_classItem.ClassId, _book.BookId);
                 if (err != null)

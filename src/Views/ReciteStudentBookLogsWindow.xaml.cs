@@ -35,8 +35,7 @@ namespace IxroVex.Views
             _studentName = studentName ?? "";
 
             TxtStudent.Text = _studentName;
-            var bookLbl = string.IsNullOrWhiteSpace(book.Name) ? $"图书 #{book.BookId}" : book.Name;
-            TxtBook.Text = bookLbl;
+            TxtBook.Text = string.IsNullOrWhiteSpace(book.Name) ? $"图书 #{book.BookId}" : book.Name;
             Title = "背诵记录";
 
             Loaded += async (_, __) => await LoadAsync();

@@ -286,7 +286,7 @@ namespace IxroVex.Views
             /// Falls back to a label built from the book id when the name is blank.
             /// </summary>
             public string Name => string.IsNullOrWhiteSpace(Model?.Name)
-                ? $"图书ID:{(Model?.BookId ?? 0).ToString()}"
+                ? $"图书ID:{Model?.BookId ?? 0}"
                 : Model.Name;
 
             /// <summary>本班聚合接口返回的「学生人数」等价于参与人数</summary>
